@@ -1,0 +1,26 @@
+using BepInEx;
+using BepInEx.Configuration;
+using HarmonyLib;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using Jotunn.Extensions;
+using Jotunn.Managers;
+using Jotunn.Utils;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace WellStocked;
+
+/// <summary>
+/// Where an item naturally comes from, as a creature drop or plant, with its tier and yield.
+/// </summary>
+internal sealed class Origin
+{
+    public int Tier;
+    public bool Weak;
+    public float Yield;
+    public bool Plant;
+    public bool Creature;
+    public string Label;
+    public string Friendly;
+}
