@@ -360,7 +360,7 @@ namespace WellStocked
 
             UnlockMode unlock = WellStockedPlugin.Unlock.Value;
             bool byBosses = unlock == UnlockMode.Bosses || unlock == UnlockMode.Both;
-            bool byKnown = unlock == UnlockMode.Known || unlock == UnlockMode.Both;
+            bool byKnown = unlock == UnlockMode.HeldOrKnown || unlock == UnlockMode.Both;
             Player player = Player.m_localPlayer;
             HashSet<string> wanted = Wanted();
             foreach (StockItem stock in items)

@@ -465,7 +465,7 @@ namespace WellStocked
             // settings when it is next built.
             if (StoreGui.instance != null && StoreGui.IsVisible()) Window.Layout(StoreGui.instance);
             // Forget runs first so that the list is built from the new prices.
-            ShopPatches.RefreshList(keepContext: false);
+            ShopPatches.RefreshList(toTop: true);
         }
 
         internal static void Refresh()
@@ -476,7 +476,7 @@ namespace WellStocked
             Stock.Invalidate();
             Shop.Reset();
             Details.Forget(); // the next look at a line rebuilds from the new settings
-            ShopPatches.RefreshList(keepContext: false);
+            ShopPatches.RefreshList(toTop: true);
         }
 
         private void OnDestroy()

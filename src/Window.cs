@@ -160,7 +160,7 @@ namespace WellStocked
             Tabs.Selected = "All";
             Shop.Search = "";
             Shop.Forget();
-            ShopPatches.RefreshList(announce: false);
+            ShopPatches.RefreshList(toTop: false);
         }
 
         static void Unfocus()
@@ -201,7 +201,7 @@ namespace WellStocked
                 if (Shop.Search != s_typed)
                 {
                     Shop.Search = s_typed;
-                    ShopPatches.RefreshList(announce: true);
+                    ShopPatches.RefreshList(toTop: true);
                 }
             }
             if (!Typing)
@@ -547,7 +547,7 @@ namespace WellStocked
             string restart;
             // restart holds a message to show the player, and any tells whether something was
             // sold; only then is the list built again.
-            bool any = Shop.SellRow(row, Shop.TraderOf(gui), out restart, playerToo: true);
+            bool any = Shop.SellRow(row, Shop.TraderOf(gui), out restart, one: true);
             if (!string.IsNullOrEmpty(restart))
             {
                 Player.m_localPlayer?.Message(MessageHud.MessageType.Center, restart, 0, null);
@@ -1067,7 +1067,7 @@ namespace WellStocked
             }
             Shop.Forget();
             Layout(gui);
-            ShopPatches.RefreshList(announce: true);
+            ShopPatches.RefreshList(toTop: true);
         }
 
         static string SortLabel()
