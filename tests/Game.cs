@@ -37,6 +37,7 @@ namespace WellStocked.Tests
         protected static string Messages() => string.Join("\n", MessageHud.instance.m_shown);
         protected static Trader TraderNamed(string name) =>
             Resources.FindObjectsOfTypeAll<Trader>().First(t => t.gameObject.activeInHierarchy && Utils.GetPrefabName(t.gameObject) == name);
-        protected static string Row(string name) => Window().Split('\n').FirstOrDefault(l => l.Contains(". ") && l.Contains(name));
+        protected static string[] Rows() => Window().Split('\n').Where(l => System.Text.RegularExpressions.Regex.IsMatch(l, @"^ [ >]\d+\. ")).ToArray();
+        protected static string Row(string name) => Rows().FirstOrDefault(l => l.Contains(name));
     }
 }
