@@ -197,7 +197,7 @@ public class StoreGui : MonoBehaviour
         inventory.AddItem(m_coinPrefab.gameObject.name, worth, 1, 0, 0L, "");
         m_sellEffects.Create(transform.position, Quaternion.identity);
         m_trader.OnSold();
-        player.Message(MessageHud.MessageType.Center, "$msg_sold " + valuable.m_stack + " " + valuable.m_shared.m_name + " " + worth);
+        player.Message(MessageHud.MessageType.Center, "$msg_sold " + valuable.m_stack + " " + valuable.m_shared.m_name + ": " + worth + " $item_coins");
     }
 }
 

@@ -228,7 +228,8 @@ namespace Play
         private static string Label(Button b)
         {
             TMP_Text text = b.GetComponentInChildren<TMP_Text>(false);
-            return text != null ? Words(text.text) : Words(b.GetComponent<UITooltip>()?.m_topic ?? b.name);
+            UITooltip tip = b.GetComponent<UITooltip>();
+            return text != null ? Words(text.text) : tip != null && tip.m_text != "" ? Words(tip.m_text) : b.name;
         }
 
         private static bool IsRow(Component c) => c.transform.parent == StoreGui.instance.m_listRoot.transform;
