@@ -6,7 +6,7 @@ using Xunit;
 
 namespace WellStocked.Tests
 {
-    public class LoadTests : Game
+    public class LoadTests : Session
     {
         public LoadTests() : base("[1 - Shop]\nTraders = Haldor, Hildir\nUnlock with bosses = true\n") { }
 

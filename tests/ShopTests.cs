@@ -6,7 +6,7 @@ using Xunit;
 namespace WellStocked.Tests
 {
     // Jobs 2, 3, 6 and 7: the settings, Haldor's extra stock, the window and Buy all.
-    public class ShopTests : Game
+    public class ShopTests : Session
     {
         [Fact]
         public void ExtraStockFollowsTheSettingsAndWritesThePriceList()

@@ -7,7 +7,7 @@ using Xunit;
 namespace WellStocked.Tests
 {
     // Jobs 4, 5 and 16: the day's deals, limited stock and the ledger behind both.
-    public class StockTests : Game
+    public class StockTests : Session
     {
         private static string LedgerFile => Path.Combine(Paths.ConfigPath, "sylero.WellStocked.ledger." + WorldGenerator.instance.GetSeed() + ".txt");
 

@@ -5,7 +5,7 @@ using Xunit;
 namespace WellStocked.Tests
 {
     // Jobs 8 to 12: the Sell tab, the Sell valuables button, our prices, orders and big orders.
-    public class TradingTests : Game
+    public class TradingTests : Session
     {
         private static Row Selected() => Shop.RowOf(Shop.SelectedField(StoreGui.instance));
 

@@ -14,11 +14,11 @@ namespace WellStocked.Tests
 {
     // Each test: a fresh world, the plug-in loaded by the Chainloader from WellStocked.dll with the
     // given settings file, and the player spawned, as stubs/Play starts them.
-    public abstract class Game : IDisposable
+    public abstract class Session : IDisposable
     {
-        static Game() { Chainloader.Initialize(Path.Combine(Path.GetTempPath(), "wellstocked-tests")); }
+        static Session() { Chainloader.Initialize(Path.Combine(Path.GetTempPath(), "wellstocked-tests")); }
 
-        protected Game(string settings = null)
+        protected Session(string settings = null)
         {
             foreach (string file in Directory.GetFiles(Paths.ConfigPath)) File.Delete(file);
             if (settings != null) File.WriteAllText(Path.Combine(Paths.ConfigPath, "sylero.WellStocked.cfg"), settings);
