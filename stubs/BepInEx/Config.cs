@@ -37,8 +37,7 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
+        protected AcceptableValueBase(Type valueType) { }
         public abstract object Clamp(object value);
         public abstract string ToDescriptionString();
     }
@@ -165,8 +164,6 @@ namespace BepInEx.Configuration
                 }
             }
         }
-
-        public IEnumerable<ConfigEntryBase> Entries => m_entries.Values;
 
         public ConfigEntryBase this[string section, string key] =>
             m_entries.TryGetValue(new ConfigDefinition(section, key), out ConfigEntryBase entry) ? entry : null;

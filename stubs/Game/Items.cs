@@ -199,9 +199,6 @@ public class Plant : MonoBehaviour { }
 public class Skills
 {
     public enum SkillType { None, Swords, Knives, Clubs, Polearms, Spears, Blocking, Axes, Bows, Pickaxes, WoodCutting, Run, Jump, Sneak, Swim, Farming, Cooking, All = 999 }
-
-    // Each skill's level, from 0 to 100.
-    public readonly Dictionary<SkillType, float> m_levels = new Dictionary<SkillType, float>();
 }
 
 // Sounds and sparks the game plays; nothing is drawn or heard here.

@@ -35,12 +35,10 @@ public class Player : Character
     internal Inventory m_inventory = new Inventory(8, 4);
     internal HashSet<string> m_knownMaterial = new HashSet<string>();
     internal HashSet<string> m_knownRecipes = new HashSet<string>();
-    internal Skills m_skills = new Skills();
 
     public Inventory GetInventory() => m_inventory;
     public long GetPlayerID() => m_playerID;
     public string GetGuardianPowerName() => m_guardianPower;
-    public Skills GetSkills() => m_skills;
     public bool IsItemEquiped(ItemDrop.ItemData item) => item.m_equipped;
     public bool IsMaterialKnown(string sharedName) => m_knownMaterial.Contains(sharedName);
     public bool IsRecipeKnown(string sharedName) => m_knownRecipes.Contains(sharedName);
@@ -175,14 +173,13 @@ public class MessageHud : MonoBehaviour
     }
 }
 
-// The game's text dialog (signs, chat); it is never opened here.
+// The game's text dialog (signs, chat): shown while its object is active; nothing here opens it.
 public class TextInput : MonoBehaviour
 {
     public static TextInput instance;
-    internal bool m_visible;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static bool IsVisible() => instance != null && instance.m_visible;
+    public static bool IsVisible() => instance != null && instance.gameObject.activeSelf;
 }
 
 public static class ZInput

@@ -37,7 +37,6 @@ public class ZoneSystem : MonoBehaviour
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name ?? "");
     public bool GetGlobalKey(GlobalKeys key) => GetGlobalKey(key.ToString().ToLowerInvariant());
     public void SetGlobalKey(string name) => m_globalKeys.Add(name);
-    public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name);
 
     public class ZoneVegetation
     {

@@ -330,7 +330,10 @@ public static class WorldLoader
         zones.m_globalKeys = GlobalKeys;
         EnvMan.instance = world.AddComponent<EnvMan>();
         world.AddComponent<MessageHud>();
-        TextInput.instance = world.AddComponent<TextInput>();
+        var dialog = new GameObject("TextInput");
+        dialog.transform.SetParent(world.transform);
+        dialog.SetActive(false);
+        TextInput.instance = dialog.AddComponent<TextInput>();
         UnityEngine.EventSystems.EventSystem.current = world.AddComponent<UnityEngine.EventSystems.EventSystem>();
         Minimap map = world.AddComponent<Minimap>();
         foreach (Minimap.PinData pin in s_pins) map.AddPin(pin.m_pos, pin.m_type, pin.m_name);

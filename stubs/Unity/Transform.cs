@@ -21,7 +21,6 @@ namespace UnityEngine
 
         public Transform parent { get => m_parent; set => SetParent(value); }
         public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
         public Vector3 forward => new Vector3(0f, 0f, 1f);
 
         public void SetParent(Transform parent) => SetParent(parent, true);
