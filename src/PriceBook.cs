@@ -299,7 +299,7 @@ namespace WellStocked
         /// Two decimals under 10, one above, in invariant culture so notes read the same
         /// everywhere.
         /// </summary>
-        private static string N(float v) => v.ToString(Math.Abs(v) < 10f ? "0.##" : "0.#", CultureInfo.InvariantCulture);
+        internal static string N(float v) => v.ToString(Math.Abs(v) < 10f ? "0.##" : "0.#", CultureInfo.InvariantCulture);
 
         /// what an item is worth when gathering it takes this long: its tier's
         /// raw price, times a base plus one step for every TimeUnit minutes, up to the cap.

@@ -524,7 +524,6 @@ namespace WellStocked
         /// </summary>
         private static string How(PriceBook book, string name, Dictionary<string, Origin> origins, TraderPrice trader)
         {
-            string N(float v) => v.ToString(v < 10f ? "0.##" : "0.#", CultureInfo.InvariantCulture);
             book.Price.TryGetValue(name, out float price);
             if (book.Made.TryGetValue(name, out Way w))
             {
@@ -532,19 +531,19 @@ namespace WellStocked
                 float cost = w.Inputs.Sum(i => book.Price.TryGetValue(i.Key, out float p) ? p * i.Value : 0f) / w.OutputAmount;
                 return w.Kind.ToString().ToLowerInvariant() + " " + string.Join(" + ", w.Inputs.Select(i => i.Value + " " + i.Key))
                     + (w.OutputAmount > 1 ? ", makes " + w.OutputAmount : "")
-                    + (cost > 0f ? ", " + N(price / cost) + " times what goes in" : "");
+                    + (cost > 0f ? ", " + PriceBook.N(price / cost) + " times what goes in" : "");
             }
             if (book.Timed.TryGetValue(name, out GatherTimes.Time t))
-                return "gathering time " + N(t.Minutes) + " min (" + t.How + ")";
-            if (trader != null) return "one of " + trader.Trader + "'s own goods, " + N(trader.Unit) + " each";
-            if (RawTable.Prices.ContainsKey(name)) return "fixed price of a rare item, " + N(price) + " each";
+                return "gathering time " + PriceBook.N(t.Minutes) + " min (" + t.How + ")";
+            if (trader != null) return "one of " + trader.Trader + "'s own goods, " + PriceBook.N(trader.Unit) + " each";
+            if (RawTable.Prices.ContainsKey(name)) return "fixed price of a rare item, " + PriceBook.N(price) + " each";
             book.Tier.TryGetValue(name, out int tier);
             if (book.TierSource.TryGetValue(name, out string source) && source == "boss")
                 return "boss drop, priced as the rarest things of biome " + tier + " (the "
                     + Math.Max(1f, WellStockedPlugin.LongestTime.Value).ToString("0.##", CultureInfo.InvariantCulture) + "-minute cap)";
             return "biome " + tier + " price"
-                + (book.Rarity.TryGetValue(name, out float rarity) ? ", times " + N(rarity) + " for rarity" : "")
-                + (book.Kind.TryGetValue(name, out float kind) ? ", times " + N(kind) + " for its kind" : "")
+                + (book.Rarity.TryGetValue(name, out float rarity) ? ", times " + PriceBook.N(rarity) + " for rarity" : "")
+                + (book.Kind.TryGetValue(name, out float kind) ? ", times " + PriceBook.N(kind) + " for its kind" : "")
                 + (origins.TryGetValue(name, out Origin origin) ? "; from " + origin.Label : "");
         }
 

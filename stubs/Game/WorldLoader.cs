@@ -44,7 +44,9 @@ public static class WorldLoader
         s_power = "";
         s_powerCooldown = 0f;
         s_pins = new List<Minimap.PinData>();
-        if (s_data != null) { NetTime = 1800 * 1.25; return; }
+        // A new world starts on the morning of day 1.
+        NetTime = 1800 * 1.25;
+        if (s_data != null) return;
         s_prefabs = new GameObject("_prefabs");
         s_prefabs.SetActive(false);
         s_data = new GameObject("_data");
@@ -70,7 +72,6 @@ public static class WorldLoader
                 case "world":
                     s_seed = int.Parse(named["seed"]);
                     s_uid = long.Parse(named["uid"]);
-                    NetTime = 1800 * 1.25;
                     break;
                 case "text":
                     Localization.instance.m_words[name] = string.Join(" ", words.Skip(2));
