@@ -130,7 +130,7 @@ namespace WellStocked
             room = Math.Max(0, room);
             long money = Math.Max(0, coins);
             int count = 0;
-            while (count < BuyAllMost && (left < 0 || count < left) && money >= price && emptySlots > 0)
+            while (count < BuyAllMost && (left < 0 || count < left) && money >= price && (emptySlots > 0 || room >= stack))
             {
                 // Each buy tops up room in part-filled slots first; any remainder takes an empty
                 // slot and leaves its free space as room.

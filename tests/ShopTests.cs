@@ -107,6 +107,12 @@ namespace WellStocked.Tests
             Assert.Equal(5, Coins());
             Assert.Single(said.Split('\n'), l => l.Contains("message: Bought"));
             Assert.Contains("Bought 100 x Fishing bait for 50 coins", said);
+            // A bag with no empty slot still takes what fits in its part-filled stacks.
+            Run("coins 30");
+            Run("give FishingBait 40");
+            Run("give Stone 1400");
+            Run("click Buy all");
+            Assert.Equal(200, Count("FishingBait"));
         }
 
         [Fact]
