@@ -34,6 +34,7 @@ namespace WellStocked
         static TMP_Text s_detailTitle;
         static TMP_Text s_detailBody;
         static string s_buyLabel;
+        static string s_buyWhy;
         static bool s_listedSearch;
         static Trader.TradeItem s_tipFor;
         static int s_tipCount = -1;
@@ -1698,11 +1699,14 @@ namespace WellStocked
                 {
                     gui.m_buyButton.interactable = enabled.Value;
                 }
-                // The tip is only ever replaced, never cleared, so an earlier reason stays until
-                // another comes.
+                // A reason of ours that no longer holds is cleared; a tip the game set is left.
                 if (tip != null && why != null)
                 {
-                    tip.m_text = why;
+                    tip.m_text = s_buyWhy = why;
+                }
+                else if (tip != null && tip.m_text == s_buyWhy)
+                {
+                    tip.m_text = "";
                 }
                 if (Shop.Mode == ShopMode.Buy)
                 {
