@@ -540,7 +540,7 @@ namespace WellStocked
             book.Tier.TryGetValue(name, out int tier);
             if (book.TierSource.TryGetValue(name, out string source) && source == "boss")
                 return "boss drop, priced as the rarest things of biome " + tier + " (the "
-                    + Math.Max(1f, WellStockedPlugin.LongestTime.Value).ToString("0.##", CultureInfo.InvariantCulture) + "-minute cap)";
+                    + PriceBook.N(Math.Max(1f, WellStockedPlugin.LongestTime.Value)) + "-minute cap)";
             return "biome " + tier + " price"
                 + (book.Rarity.TryGetValue(name, out float rarity) ? ", times " + PriceBook.N(rarity) + " for rarity" : "")
                 + (book.Kind.TryGetValue(name, out float kind) ? ", times " + PriceBook.N(kind) + " for its kind" : "")
