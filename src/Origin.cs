@@ -1,14 +1,3 @@
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Extensions;
-using Jotunn.Managers;
-using Jotunn.Utils;
-using UnityEngine;
-using UnityEngine.UI;
-
 namespace WellStocked;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using Jotunn.Utils;
-
 namespace WellStocked;
 
 /// <summary>

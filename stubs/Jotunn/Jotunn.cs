@@ -72,14 +72,3 @@ public sealed class ConfigurationManagerAttributes
 {
     public bool? IsAdminOnly;
 }
-
-// The plug-in imports these namespaces and calls nothing in them.
-namespace Jotunn.Configs
-{
-    internal static class Imported { }
-}
-
-namespace Jotunn.Extensions
-{
-    internal static class Imported { }
-}
