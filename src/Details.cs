@@ -134,10 +134,10 @@ namespace WellStocked
                       ", restocks " + Shop.StockBack + (every > 1 ? " (every " + every + " days)" : ""));
       }
 
-      Player player    = Player.m_localPlayer;
-      UnlockMode until = WellStockedPlugin.Unlock.Value;
+      Player player     = Player.m_localPlayer;
+      UnlockMode unlock = WellStockedPlugin.Unlock.Value;
       // The peek note only shows on a running deal and only for the default unlock mode or Both.
-      if (row != null && row.Percent > 0 && stock != null && player != null && (until == default(UnlockMode) || until == UnlockMode.Both))
+      if (row != null && row.Percent > 0 && stock != null && player != null && (unlock == UnlockMode.HeldOrKnown || unlock == UnlockMode.Both))
       {
         if (!Shop.Knows(player, stock)) sb.AppendLine(Grey("A peek: you haven't found this yet. After today it's on sale once you have."));
       }

@@ -76,8 +76,6 @@ namespace WellStocked
                 }
                 else
                 {
-                    KeyValuePair<int, float> old;
-                    s_pending.TryGetValue(key, out old);
                     // Remembers the count this player expects the host to reach, and when, so
                     // OnAll can keep it for up to ten seconds.
                     s_pending[key] = new KeyValuePair<int, float>(s_counts[key], Time.realtimeSinceStartup);

@@ -438,8 +438,8 @@ namespace WellStocked
             string value = key.ToLowerInvariant();
             // A key can be followed by a space and more text; ParseKey reads only what comes
             // before it.
-            int gid = value.IndexOf(' '); // anything after a space is not part of the key
-            if (gid >= 0) value = value.Substring(0, gid);
+            int space = value.IndexOf(' '); // anything after a space is not part of the key
+            if (space >= 0) value = value.Substring(0, space);
             if (!value.StartsWith(KeyPrefix, StringComparison.Ordinal) || value.Length < KeyPrefix.Length + 2) return false;
             kind = value[KeyPrefix.Length];
             if (kind != 's' && kind != 'd' && kind != 'o' && kind != 'b' && kind != 'g') return false;

@@ -95,7 +95,7 @@ namespace WellStocked
                         if (book.Raw.Contains(w.Output) && !priced.Contains(w.Output)) continue;
                         // Tiers from the table, biome, time or boss sources are never lowered by a
                         // recipe; only earlier "made" tiers can be.
-                        if (book.TierSource.TryGetValue(w.Output, out var sSrc) && sSrc != "made") continue;
+                        if (book.TierSource.TryGetValue(w.Output, out var source) && source != "made") continue;
                         int need = 0; bool known = true;
                         foreach (var i in w.Inputs)
                         {
@@ -134,7 +134,7 @@ namespace WellStocked
                         foreach (var i in w.Inputs) if (book.Tier.TryGetValue(i.Key, out var it)) feed = Math.Max(feed, it);
                         // A non-made output tier counts too, so an input of something gathered or
                         // bought at tier 3 is guessed at least tier 3.
-                        if (book.Tier.TryGetValue(w.Output, out var ot) && book.TierSource[w.Output] != "made") feed = Math.Max(feed, ot);
+                        if (book.Tier.TryGetValue(w.Output, out var outputTier) && book.TierSource[w.Output] != "made") feed = Math.Max(feed, outputTier);
                         if (feed < 1) continue;
                         foreach (var i in w.Inputs)
                             if (!book.Tier.ContainsKey(i.Key) && !taken.Contains(i.Key))
@@ -180,33 +180,33 @@ namespace WellStocked
                     continue;
                 }
                 float r = 1f;
-                if (rarity != null && rarity.TryGetValue(i, out var rr)) r = Math.Max(1f, rr);
+                if (rarity != null && rarity.TryGetValue(i, out var rare)) r = Math.Max(1f, rare);
                 if (r > 1f) book.Rarity[i] = r;
-                float kmult = 1f;
-                if (kind != null && kind.TryGetValue(i, out var kk) && kk > 0f) kmult = kk;
-                if (kmult != 1f) book.Kind[i] = kmult;
-                book.Price[i] = RawPrice(book.Tier[i], s) * r * kmult;
+                float kindFactor = 1f;
+                if (kind != null && kind.TryGetValue(i, out var factor) && factor > 0f) kindFactor = factor;
+                if (kindFactor != 1f) book.Kind[i] = kindFactor;
+                book.Price[i] = RawPrice(book.Tier[i], s) * r * kindFactor;
             }
 
             // a raw that smelts into the same thing as a cheaper raw is capped
             // at that raw's price, measured per output of the smelt.
-            var src = new Dictionary<string, float>(book.Price, StringComparer.Ordinal);
+            var uncapped = new Dictionary<string, float>(book.Price, StringComparer.Ordinal);
             foreach (var w in ways)
             {
                 if (w.Kind != WayKind.Smelt || w.Inputs.Count == 0) continue;
                 var a = w.Inputs[0];
                 // Only raws without a shop price are capped, and the cap only ever lowers a price.
                 if (!book.Raw.Contains(a.Key) || priced.Contains(a.Key) || !book.Price.ContainsKey(a.Key)) continue;
-                foreach (var w2 in ways)
+                foreach (var other in ways)
                 {
-                    if (ReferenceEquals(w2, w) || w2.Kind != WayKind.Smelt || w2.Output != w.Output || w2.Inputs.Count == 0) continue;
-                    var b = w2.Inputs[0];
+                    if (ReferenceEquals(other, w) || other.Kind != WayKind.Smelt || other.Output != w.Output || other.Inputs.Count == 0) continue;
+                    var b = other.Inputs[0];
                     // Prices come from the snapshot taken before capping, so one cap can't feed
                     // into another; guessed-tier raws aren't used as the cheaper raw.
-                    if (b.Key == a.Key || !book.Raw.Contains(b.Key) || Guessed(book, priced, b.Key) || !src.TryGetValue(b.Key, out var bp)) continue;
+                    if (b.Key == a.Key || !book.Raw.Contains(b.Key) || Guessed(book, priced, b.Key) || !uncapped.TryGetValue(b.Key, out var otherPrice)) continue;
                     // the other raw's cost per output, spread over what this
                     // smelt asks for per output
-                    float alt = bp * b.Value / w2.OutputAmount * w.OutputAmount / a.Value;
+                    float alt = otherPrice * b.Value / other.OutputAmount * w.OutputAmount / a.Value;
                     float cur = book.Price[a.Key];
                     if (alt >= cur - 0.001f) continue;
                     book.Price[a.Key] = alt;

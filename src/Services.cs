@@ -342,9 +342,9 @@ namespace WellStocked
 
         // --- mend -----------------------------------------------------------
 
-        private static System.Collections.Generic.List<ItemDrop.ItemData> Worn(Player player)
+        private static List<ItemDrop.ItemData> Worn(Player player)
         {
-            var damaged = new System.Collections.Generic.List<ItemDrop.ItemData>();
+            var damaged = new List<ItemDrop.ItemData>();
             if (player == null) return damaged;
             foreach (var item in player.GetInventory().GetAllItems())
             {
@@ -586,11 +586,11 @@ namespace WellStocked
             try
             {
                 if (Minimap.instance == null || PinsField == null) return false;
-                var pins = PinsField.GetValue(Minimap.instance) as System.Collections.Generic.List<Minimap.PinData>;
+                var pins = PinsField.GetValue(Minimap.instance) as List<Minimap.PinData>;
                 if (pins == null) return false;
                 // Both name tokens and their localized forms are compared case-insensitively,
                 // since a pin can carry either.
-                var names = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase) { boss[1], boss[3], BossName(boss) }; // tokens and the local name
+                var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { boss[1], boss[3], BossName(boss) }; // tokens and the local name
                 if (Localization.instance != null) names.Add(Localization.instance.Localize(boss[3]));
                 foreach (var pin in pins)
                 {

@@ -696,10 +696,10 @@ namespace WellStocked
                 }
             }
 
-            float player = Stock.TraderUnit(prefab);
-            if (player > 0f && (own <= 0f || player < own))
+            float traderUnit = Stock.TraderUnit(prefab);
+            if (traderUnit > 0f && (own <= 0f || traderUnit < own))
             {
-                own = player;
+                own = traderUnit;
             }
 
             // The cheapest the real traders ask, when that is below what WellStocked
@@ -935,8 +935,8 @@ namespace WellStocked
             {
                 foreach (KeyValuePair<string, Asked> a in page.Value)
                 {
-                    Asked so;
-                    if (!best.TryGetValue(a.Key, out so) || a.Value.Unit < so.Unit)
+                    Asked soFar;
+                    if (!best.TryGetValue(a.Key, out soFar) || a.Value.Unit < soFar.Unit)
                     {
                         best[a.Key] = a.Value;
                     }
@@ -1244,8 +1244,8 @@ namespace WellStocked
                     key += "#" + times;
                 }
 
-                Trader.TradeItem copy2 = CopyWithPrice(key, line, price);
-                if (copy2 == null)
+                Trader.TradeItem repriced = CopyWithPrice(key, line, price);
+                if (repriced == null)
                 {
                     done.Kept++;
                     done.KeptNames.Add(prefab);
@@ -1260,7 +1260,7 @@ namespace WellStocked
                     copy = new List<Trader.TradeItem>(list);
                 }
 
-                copy[i] = copy2;
+                copy[i] = repriced;
                 done.Replaced++;
                 done.Changes.Add(new Change { Prefab = prefab, Gives = Market.Gives(line.m_stack, maxStack),
                     Old = line.m_price, New = price });
@@ -1289,7 +1289,7 @@ namespace WellStocked
             new Dictionary<string, Trader.TradeItem>(StringComparer.Ordinal);
         static readonly HashSet<Trader.TradeItem> s_copySet = new HashSet<Trader.TradeItem>();
         static readonly MethodInfo s_clone = typeof(object).GetMethod("MemberwiseClone",
-            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            BindingFlags.NonPublic | BindingFlags.Instance);
         static readonly Dictionary<Type, FieldInfo[]> s_fields = new Dictionary<Type, FieldInfo[]>();
 
         static Trader.TradeItem CopyWithPrice(string key, Trader.TradeItem line, int price)
@@ -1702,7 +1702,7 @@ namespace WellStocked
             }
 
             // The price shown; asked again below where the day's sales step it down.
-            int first = line.m_price;
+            int coins = line.m_price;
             Inventory inventory = player.GetInventory();
 
             // Whether the day's sales step the pay down.
@@ -1715,10 +1715,10 @@ namespace WellStocked
                 if (paid)
                 {
                     // The pay is asked again here, so sales since the redraw are accounted for.
-                    first = Market.DemandPay(r.UnitPay, 1, before, r.Step, out int ignore);
+                    coins = Market.DemandPay(r.UnitPay, 1, before, r.Step, out int ignore);
                 }
 
-                if (first <= 0)
+                if (coins <= 0)
                 {
                     if (paid)
                     {
@@ -1740,8 +1740,8 @@ namespace WellStocked
             }
             else if (one)
             {
-                first = OnePrice(r);
-                if (first <= 0)
+                coins = OnePrice(r);
+                if (coins <= 0)
                 {
                     if (paid)
                     {
@@ -1764,7 +1764,7 @@ namespace WellStocked
                 int take = r.Amount;
                 if (paid)
                 {
-                    first = Market.DemandPay(r.UnitPay, r.Amount, before, r.Step, out take);
+                    coins = Market.DemandPay(r.UnitPay, r.Amount, before, r.Step, out take);
                     if (take <= 0)
                     {
                         message = NoMoreText(trader, name);
@@ -1772,13 +1772,13 @@ namespace WellStocked
                     }
                 }
 
-                if (first <= 0)
+                if (coins <= 0)
                 {
                     return false;
                 }
 
-                int givenBack = Take(player, r.Prefab, take);
-                if (givenBack <= 0)
+                int taken = Take(player, r.Prefab, take);
+                if (taken <= 0)
                 {
                     message = "You have none left";
                     return false;
@@ -1786,20 +1786,20 @@ namespace WellStocked
 
                 // When fewer were carried than the row offers, only what went
                 // is paid for.
-                if (givenBack < take)
+                if (taken < take)
                 {
                     // With demand, pay is asked again for what was really taken; without it, it
                     // scales down: 5 of 10 at 40 coins pays 20, never under 1.
-                    first = paid
-                        ? Market.DemandPay(r.UnitPay, givenBack, before, r.Step, out int _)
-                        : Math.Max(1, first * givenBack / take);
+                    coins = paid
+                        ? Market.DemandPay(r.UnitPay, taken, before, r.Step, out int _)
+                        : Math.Max(1, coins * taken / take);
                 }
 
-                sold = givenBack;
+                sold = taken;
             }
 
             // Coins are given before counting sales, and only after the goods have left the bag.
-            GiveCoins(player, gui.m_coinPrefab, first);
+            GiveCoins(player, gui.m_coinPrefab, coins);
 
             // Only what was actually sold counts toward the day's sales.
             if (paid)
@@ -1815,7 +1815,7 @@ namespace WellStocked
             {
             }
 
-            message = "Sold for " + first + " coins" +
+            message = "Sold for " + coins + " coins" +
                       (paid ? DemandNote(r, trader, name, before, sold) : "");
             return true;
         }
@@ -1837,9 +1837,9 @@ namespace WellStocked
                     continue;
                 }
 
-                int u = Math.Min(left, item.m_stack);
-                inventory.RemoveItem(item, u);
-                left -= u;
+                int removed = Math.Min(left, item.m_stack);
+                inventory.RemoveItem(item, removed);
+                left -= removed;
             }
 
             return amount - left; // what was actually there
@@ -2005,8 +2005,7 @@ namespace WellStocked
             }
 
             // A Daily of exactly 0 means not gathered, so it never comes up as an order.
-            bool ok = stock.Trade.m_price > 0 && stock.Daily != 0f;
-            return ok;
+            return stock.Trade.m_price > 0 && stock.Daily != 0f;
         }
 
         internal sealed class BigOrder

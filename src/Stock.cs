@@ -139,7 +139,7 @@ namespace WellStocked
             Dictionary<string, float> yields = new Dictionary<string, float>(StringComparer.Ordinal);
             // This copies RawTable.Kinds so that adding plant ratings below never changes the
             // shared table.
-            Dictionary<string, float> rawMinutes = new Dictionary<string, float>(RawTable.Kinds, StringComparer.Ordinal);
+            Dictionary<string, float> kinds = new Dictionary<string, float>(RawTable.Kinds, StringComparer.Ordinal);
             Dictionary<string, Origin> bests = new Dictionary<string, Origin>(StringComparer.Ordinal);
             foreach (KeyValuePair<string, List<Origin>> entry in sources)
             {
@@ -151,11 +151,11 @@ namespace WellStocked
                 // highest yield decides. A yield under 1 means under one item per source, so its
                 // inverse becomes a factor capped at 12. For example, 0.25 gives 4, while 0.05
                 // would give 20 and is held at 12.
-                float entries = entry.Value.Where(o => o.Weak == best.Weak && o.Tier == best.Tier).Max(o => o.Yield);
-                if (entries > 0f && entries < 1f)
-                    yields[entry.Key] = Mathf.Min(12f, 1f / entries);
+                float bestYield = entry.Value.Where(o => o.Weak == best.Weak && o.Tier == best.Tier).Max(o => o.Yield);
+                if (bestYield > 0f && bestYield < 1f)
+                    yields[entry.Key] = Mathf.Min(12f, 1f / bestYield);
                 // Plants get a small raw rating of their own unless the table has one.
-                if (best.Plant && !rawMinutes.ContainsKey(entry.Key)) rawMinutes[entry.Key] = 0.4f;
+                if (best.Plant && !kinds.ContainsKey(entry.Key)) kinds[entry.Key] = 0.4f;
             }
 
             Dictionary<string, TraderPrice> traderItems = TraderPrices();
@@ -185,7 +185,7 @@ namespace WellStocked
             // Boss drops and their tiers, then prices for everything.
             HashSet<string> bossDrops = BossDrops(out Dictionary<string, int> bossTiers);
             PriceBook book = PriceBook.Compute(RawTable.Tiers, prices, tiers, ways,
-                                               settings, yields, rawMinutes,
+                                               settings, yields, kinds,
                                                WellStockedPlugin.TimePrices.Value ? GatherTimes.Table : null,
                                                bossTiers);
             foreach (string note in book.Notes) PriceNote(note);
@@ -629,7 +629,7 @@ namespace WellStocked
                     if (trade == null || trade.m_prefab == null || trade.m_stack < 1 || trade.m_price < 1
                         || !string.IsNullOrEmpty(trade.m_buyKey)) continue;
                     float unit = (float)trade.m_price / trade.m_stack;
-                    string prefab = (trade.m_prefab.gameObject).name;
+                    string prefab = trade.m_prefab.gameObject.name;
                     // Only a strictly cheaper unit price replaces an earlier one, so on a tie the
                     // first trader found keeps it.
                     if (!prices.TryGetValue(prefab, out TraderPrice existing) || unit < existing.Unit)
@@ -832,7 +832,7 @@ namespace WellStocked
             if (creature != null && creature.m_drops != null)
                 foreach (CharacterDrop.Drop drop in creature.m_drops)
                     if (drop != null && drop.m_prefab != null)
-                        found.Add(new Found { Item = (drop.m_prefab.gameObject).name,
+                        found.Add(new Found { Item = drop.m_prefab.gameObject.name,
                             Amount = Mathf.Max(1, drop.m_amountMin + drop.m_amountMax) * 0.5f
                                      * (drop.m_chance > 0f ? Mathf.Min(1f, drop.m_chance) : 1f) });
             Pickable pick = go.GetComponent<Pickable>();
@@ -841,7 +841,7 @@ namespace WellStocked
                 // Respawning or harvestable pickables count as plants.
                 bool plant = pick.m_respawnTimeMinutes > 0 || pick.m_harvestable;
                 if (pick.m_itemPrefab != null)
-                    found.Add(new Found { Item = (pick.m_itemPrefab.gameObject).name, Amount = Mathf.Max(1, pick.m_amount), Plant = plant });
+                    found.Add(new Found { Item = pick.m_itemPrefab.gameObject.name, Amount = Mathf.Max(1, pick.m_amount), Plant = plant });
                 Table(pick.m_extraDrops, found, plant);
             }
             MineRock5 rock = go.GetComponent<MineRock5>();
@@ -885,7 +885,7 @@ namespace WellStocked
                 float share = weight > 0f ? Mathf.Max(0f, drop.m_weight) / weight : 1f / table.m_drops.Count;
                 // The average stack is (min + max) / 2, at least 0.5.
                 float stack = Mathf.Max(1, drop.m_stackMin + drop.m_stackMax) * 0.5f;
-                found.Add(new Found { Item = (drop.m_item.gameObject).name, Amount = chance * share * stack, Plant = plant });
+                found.Add(new Found { Item = drop.m_item.gameObject.name, Amount = chance * share * stack, Plant = plant });
             }
         }
 

@@ -120,9 +120,9 @@ namespace WellStocked
                     var row = Shop.RowOf(item);
                     // A discounted item counts under Deals and also under its own category.
                     if (row != null && row.Percent > 0) { deals++; }
-                    var list = Stock.Category(item.m_prefab) ?? "Other";
-                    categories.TryGetValue(list, out var n);
-                    categories[list] = n + 1;
+                    var category = Stock.Category(item.m_prefab) ?? "Other";
+                    categories.TryGetValue(category, out var n);
+                    categories[category] = n + 1;
                 }
 
                 if (deals > 0)
@@ -141,7 +141,7 @@ namespace WellStocked
 
                 // Stacked straight down, sized to what's there. An empty tab's
                 // gone rather than greyed, and the bar's away at one category.
-                var row_ = 0;
+                var shown = 0;
                 foreach (var pair in s_buttons)
                 {
                     int n;
@@ -157,8 +157,8 @@ namespace WellStocked
                     {
                         continue;
                     }
-                    ((RectTransform)pair.Value.transform).anchoredPosition = new Vector2(0f, -row_ * 36f);
-                    row_++;
+                    ((RectTransform)pair.Value.transform).anchoredPosition = new Vector2(0f, -shown * 36f);
+                    shown++;
 
                     var label = pair.Value.GetComponentInChildren<TMP_Text>(true);
                     if (label != null)

@@ -545,15 +545,15 @@ namespace WellStocked
             {
                 return;
             }
-            string restart;
-            // restart holds a message to show the player, and any tells whether something was
-            // sold; only then is the list built again.
-            bool any = Shop.SellRow(row, Shop.TraderOf(gui), out restart, one: true);
-            if (!string.IsNullOrEmpty(restart))
+            string message;
+            // message is what to show the player, and sold tells whether something was sold; only
+            // then is the list built again.
+            bool sold = Shop.SellRow(row, Shop.TraderOf(gui), out message, one: true);
+            if (!string.IsNullOrEmpty(message))
             {
-                Player.m_localPlayer?.Message(MessageHud.MessageType.Center, restart, 0, null);
+                Player.m_localPlayer?.Message(MessageHud.MessageType.Center, message, 0, null);
             }
-            if (any)
+            if (sold)
             {
                 Shop.Forget();
                 ShopPatches.RefreshList(false);
@@ -1745,7 +1745,7 @@ namespace WellStocked
                 s_tipCount = count;
                 s_tipPrice = item.m_price;
                 s_buyAllTip.m_text = "Buys " + (count * Shop.PerPurchase(item)) + " x " + Shop.NameOf(item) + " for "
-                    + ((long)count * (long)item.m_price) + " coins in one go: as many as are left, you can pay for and have room for in your bag.";
+                    + ((long)count * item.m_price) + " coins in one go: as many as are left, you can pay for and have room for in your bag.";
                 return;
             }
             s_tipFor = null;
@@ -1806,7 +1806,7 @@ namespace WellStocked
         // Where a rectangle was, to be put back.
         struct RectState
         {
-            internal RectTransform T;
+            internal RectTransform Target;
             internal Vector2 AnchorMin;
             internal Vector2 AnchorMax;
             internal Vector2 Pivot;
@@ -1815,21 +1815,21 @@ namespace WellStocked
 
             internal static RectState Of(RectTransform t)
             {
-                return new RectState { T = t, AnchorMin = t.anchorMin, AnchorMax = t.anchorMax, Pivot = t.pivot, Position = t.anchoredPosition, Size = t.sizeDelta };
+                return new RectState { Target = t, AnchorMin = t.anchorMin, AnchorMax = t.anchorMax, Pivot = t.pivot, Position = t.anchoredPosition, Size = t.sizeDelta };
             }
 
             internal void Restore()
             {
                 // A rectangle destroyed with its window is skipped.
-                if (T == null)
+                if (Target == null)
                 {
                     return;
                 }
-                T.anchorMin = AnchorMin;
-                T.anchorMax = AnchorMax;
-                T.pivot = Pivot;
-                T.anchoredPosition = Position;
-                T.sizeDelta = Size;
+                Target.anchorMin = AnchorMin;
+                Target.anchorMax = AnchorMax;
+                Target.pivot = Pivot;
+                Target.anchoredPosition = Position;
+                Target.sizeDelta = Size;
             }
         }
     }
