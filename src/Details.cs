@@ -151,8 +151,8 @@ namespace WellStocked
       if (row == null) return;
 
       // A good whose demand has fallen to zero for the amount sold so far is shown as no longer
-      // bought instead of with a price; an int.MaxValue step means demand never runs out.
-      if (row.DemandKey != null && row.Step != int.MaxValue && Market.DemandFactor(Shop.SoldSoFar(row), row.Step) <= 0f)
+      // bought instead of with a price; a NoLimit step means demand never runs out.
+      if (row.DemandKey != null && row.Step != Market.NoLimit && Market.DemandFactor(Shop.SoldSoFar(row), row.Step) <= 0f)
       {
         sb.AppendLine(Gold(Shop.NoMoreText(trader, Shop.NameOf(t)) + "."));
       }

@@ -22,9 +22,9 @@ namespace WellStocked
         public float UnitPay;
         public bool Big;
         /// <summary>
-        /// Limit -1 means no limit; Step int.MaxValue means the count never grows in steps.
+        /// Limit -1 means no limit; Step Market.NoLimit means the count never grows in steps.
         /// </summary>
-        public int BigEnds, Limit = -1, Step = int.MaxValue;
+        public int BigEnds, Limit = -1, Step = Market.NoLimit;
         public Service Service;
     }
 

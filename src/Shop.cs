@@ -1630,8 +1630,8 @@ namespace WellStocked
         // Counts what was sold today, at most 1000 at a time.
         static void CountSold(Row r, int n)
         {
-            // int.MaxValue means no step, and then sales are not counted.
-            if (r == null || r.DemandKey == null || r.Step == int.MaxValue)
+            // NoLimit means no step, and then sales are not counted.
+            if (r == null || r.DemandKey == null || r.Step == Market.NoLimit)
             {
                 return;
             }
@@ -1672,7 +1672,7 @@ namespace WellStocked
 
         static string DemandNote(Row r, Trader trader, string item, int soldBefore, int n)
         {
-            if (r.Step == int.MaxValue)
+            if (r.Step == Market.NoLimit)
             {
                 return "";
             }

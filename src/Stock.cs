@@ -155,7 +155,7 @@ namespace WellStocked
                 if (bestYield > 0f && bestYield < 1f)
                     yields[entry.Key] = Mathf.Min(12f, 1f / bestYield);
                 // Plants get a small raw rating of their own unless the table has one.
-                if (best.Plant && !kinds.ContainsKey(entry.Key)) kinds[entry.Key] = 0.4f;
+                if (best.Plant && !kinds.ContainsKey(entry.Key)) kinds[entry.Key] = RawTable.Plant;
             }
 
             Dictionary<string, TraderPrice> traderItems = TraderPrices();
@@ -1054,7 +1054,7 @@ namespace WellStocked
             try
             {
                 System.Text.StringBuilder text = new System.Text.StringBuilder();
-                text.AppendLine("# Haldor's stock from WellStocked 1.2.3 (written each time it's built; change prices in sylero.WellStocked.cfg).");
+                text.AppendLine("# Haldor's stock from WellStocked " + WellStockedPlugin.Version + " (written each time it's built; change prices in sylero.WellStocked.cfg).");
                 text.AppendLine("# Price growth per biome " + WellStockedPlugin.PriceGrowth.Value + ", price multiplier " + WellStockedPlugin.PriceMultiplier.Value + ".");
                 text.AppendLine("# Unlock " + WellStockedPlugin.Unlock.Value + ": the boss column counts when unlocking by bosses; when unlocking by held or known items, each player sees what they've found.");
                 text.AppendLine("# Minutes: of gathering for one (what it's made of, for made things). Stock: how many the trader has per restock with Limited stock on.");

@@ -296,7 +296,7 @@ namespace WellStocked
             {
                 // The loop stops after 500 purchases at most, so a shop that keeps taking coins
                 // cannot hold the game in this call.
-                for (var i = 0; i < 500; i++)
+                for (var i = 0; i < Market.BuyAllMost; i++)
                 {
                     // The button is refreshed before every purchase, because its interactable
                     // state is the shop's own check that the player can pay and still has room.

@@ -1498,7 +1498,7 @@ namespace WellStocked
                             {
                                 name.color = new Color(1f, 0.81f, 0.29f);
                             }
-                            else if (row.DemandKey != null && row.Step != int.MaxValue
+                            else if (row.DemandKey != null && row.Step != Market.NoLimit
                                 && (Market.DemandFactor(Shop.SoldSoFar(row), row.Step) <= 0f || item.m_price <= 0))
                             {
                                 name.text += " <color=#a8a8a8>(wants no more)</color>";
