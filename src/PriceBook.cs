@@ -292,7 +292,7 @@ namespace WellStocked
             return cost / w.OutputAmount * Markup(w.Kind, s);
         }
 
-        private static string Describe(Way w) =>
+        internal static string Describe(Way w) =>
             w.Kind.ToString().ToLowerInvariant() + " " + string.Join(" + ", w.Inputs.Select(i => i.Value + " " + i.Key).ToArray()) + (w.OutputAmount > 1 ? " makes " + w.OutputAmount : "");
 
         /// <summary>

@@ -529,8 +529,7 @@ namespace WellStocked
             {
                 // The markup is what the price is over the inputs' cost per item made.
                 float cost = w.Inputs.Sum(i => book.Price.TryGetValue(i.Key, out float p) ? p * i.Value : 0f) / w.OutputAmount;
-                return w.Kind.ToString().ToLowerInvariant() + " " + string.Join(" + ", w.Inputs.Select(i => i.Value + " " + i.Key))
-                    + (w.OutputAmount > 1 ? ", makes " + w.OutputAmount : "")
+                return PriceBook.Describe(w)
                     + (cost > 0f ? ", " + PriceBook.N(price / cost) + " times what goes in" : "");
             }
             if (book.Timed.TryGetValue(name, out GatherTimes.Time t))
